@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         bool ok;
         if (App.BranchMode || _existing != null && _existing.BrnId != SetupEngine.HeadOfficeBrnId)
         {
-            ShowBranchPage();
+            if (!App.BranchMode) ShowBranchPage(); // เครื่องสาขาเดิม: ใช้การเชื่อมต่อใน connection.json
             ok = await ConnectAsync() && await InstallBranchAsync();
         }
         else ok = await InstallMainAsync();

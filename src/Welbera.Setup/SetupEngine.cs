@@ -23,7 +23,7 @@ public sealed class SetupEngine
     public const string FileApp = "WelberaUpdate.zip";
     public const string SqlInstance = "SQL2022EXPRESS";
     public const string DbName = "Welbera";
-    public const string SaPassword = "pos";
+    public const string DefaultSaPassword = "pos";
     public const string DefaultDbFileDir = @"C:\Welbera Database";
     private static readonly HttpClient Http = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     private static readonly (string Pin, string Exe)[] ShortcutApps =
@@ -38,6 +38,8 @@ public sealed class SetupEngine
     public required string BaseUrl { get; init; }
     /// <summary>โฟลเดอร์ที่เลือกเก็บ .mdf/.ldf (default C:\Welbera Database)</summary>
     public string DbFileDir { get; set; } = DefaultDbFileDir;
+    /// <summary>รหัส sa ของระบบ (default pos)</summary>
+    public string SaPassword { get; init; } = DefaultSaPassword;
     public Action<string>? Log { get; init; }
 
     /// <summary>instance ที่ใช้ในการตั้งค่าครั้งนี้ — MSSQLSERVER (รายการแรก) หรือ SQL2022EXPRESS (fresh install)</summary>
@@ -56,8 +58,7 @@ public sealed class SetupEngine
 
     private void Report(string msg) => Log?.Invoke(msg);
 
-    private string SaConn(string db) =>
-        $"Server={ActiveDataSource};Database={db};User Id=sa;Password={SaPassword};TrustServerCertificate=True;Connect Timeout=15";
+    private string SaConn(string db) => new BranchConnection(ActiveDataSource, db, "sa", SaPassword).ConnectionString();
 
     // ---------- การตรวจสอบ ----------
 
@@ -205,11 +206,11 @@ public sealed class SetupEngine
         await using var cn = new SqlConnection($@"Server=localhost\{SqlInstance};Database=master;User Id=sa;Password={tempSa};TrustServerCertificate=True");
         await cn.OpenAsync(ct);
         await using var cmd = new SqlCommand(
-            $"ALTER LOGIN [sa] WITH PASSWORD = 'pos', CHECK_POLICY = OFF; ALTER LOGIN [sa] ENABLE;", cn);
+            $"ALTER LOGIN [sa] WITH PASSWORD = N'{SaPassword.Replace("'", "''")}', CHECK_POLICY = OFF; ALTER LOGIN [sa] ENABLE;", cn);
         await cmd.ExecuteNonQueryAsync(ct);
     }
 
-    /// <summary>ตั้ง sa/pos ผ่าน Windows Auth — ใช้ตอนกู้คืน instance ที่มีอยู่แล้ว (ไม่รู้รหัส sa เดิม)</summary>
+    /// <summary>ตั้งรหัส sa ของระบบผ่าน Windows Auth — ใช้ตอนกู้คืน instance ที่มีอยู่แล้ว (ไม่รู้รหัส sa เดิม)</summary>
     public async Task ResetSaViaWindowsAuthAsync(CancellationToken ct = default)
     {
         Report("รีเซ็ตรหัสผ่าน sa ผ่าน Windows Authentication...");
@@ -217,7 +218,7 @@ public sealed class SetupEngine
             $@"Server={ActiveDataSource};Database=master;Integrated Security=SSPI;TrustServerCertificate=True;Connect Timeout=15");
         await cn.OpenAsync(ct);
         await using var cmd = new SqlCommand(
-            "ALTER LOGIN [sa] WITH PASSWORD = 'pos', CHECK_POLICY = OFF; ALTER LOGIN [sa] ENABLE;", cn);
+            $"ALTER LOGIN [sa] WITH PASSWORD = N'{SaPassword.Replace("'", "''")}', CHECK_POLICY = OFF; ALTER LOGIN [sa] ENABLE;", cn);
         await cmd.ExecuteNonQueryAsync(ct);
     }
 

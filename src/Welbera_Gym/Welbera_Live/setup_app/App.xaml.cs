@@ -8,6 +8,7 @@ public partial class App : Application
     public static string? UrlOverride { get; private set; }
     public static string? TargetOverride { get; private set; }
     public static string? DbDirOverride { get; private set; }
+    public static string? SaPassOverride { get; private set; }  // รหัส sa ของระบบ (ไม่ใส่ = pos)
     public static bool Auto { get; private set; }           // ติดตั้ง/อัปเดตอัตโนมัติ
     public static string? LogFile { get; private set; }     // run_setup.ps1 อ่านผลตรงนี้
     public static bool NoElevate { get; private set; }      // smoke_test ใช้ (อยู่ใน profile ของผู้ใช้)
@@ -45,6 +46,7 @@ public partial class App : Application
                 case "--URL" when i + 1 < e.Args.Length: UrlOverride = e.Args[++i]; break;
                 case "--TARGET" when i + 1 < e.Args.Length: TargetOverride = e.Args[++i]; break;
                 case "--DBDIR" when i + 1 < e.Args.Length: DbDirOverride = e.Args[++i]; break;
+                case "--SAPASS" when i + 1 < e.Args.Length: SaPassOverride = e.Args[++i]; break;
                 case "/A" or "-A" or "--AUTO": Auto = true; break;
                 case "--LOGFILE" when i + 1 < e.Args.Length: LogFile = e.Args[++i]; break;
                 case "--NOELEVATE": NoElevate = true; break;

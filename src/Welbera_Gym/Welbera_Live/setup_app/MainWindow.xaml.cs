@@ -26,7 +26,12 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         _backPage = PageMode;
-        _engine = new SetupEngine { BaseUrl = App.UrlOverride ?? SetupEngine.DefaultBaseUrl, Log = Log };
+        _engine = new SetupEngine
+        {
+            BaseUrl = App.UrlOverride ?? SetupEngine.DefaultBaseUrl,
+            SaPassword = App.SaPassOverride ?? SetupEngine.DefaultSaPassword,
+            Log = Log,
+        };
         if (App.DbDirOverride != null) _engine.DbFileDir = App.DbDirOverride;
         TxtDbDir.Text = _engine.DbFileDir;
         _existing = SetupEngine.ReadExistingConnection(_target);

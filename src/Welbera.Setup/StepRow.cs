@@ -7,7 +7,7 @@ using System.Windows.Shapes;
 
 namespace Welbera.Setup;
 
-/// <summary>Ein Ablaufschritt: Icon (wartend/laufend/fertig/Fehler) + Name + Statustext.</summary>
+/// <summary>หนึ่งขั้นตอน: ไอคอน (รอ/กำลังทำ/เสร็จ/ผิดพลาด) + ชื่อ + ข้อความสถานะ</summary>
 sealed class StepRow
 {
     private readonly Grid _icon;
